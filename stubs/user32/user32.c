@@ -238,12 +238,12 @@ intptr_t SendMessageTimeout(Window w, int msg, intptr_t wParam, COPYDATASTRUCT *
     free(bytes);
 
     int taken = 0;
-    long deadline = NowMs() + timeout;
-    while (!xFailed && !taken && NowMs() < deadline)
+    long deadline = NowMs() + timeout, left;
+    while (!xFailed && !taken && (left = deadline - NowMs()) > 0)
     {
         struct pollfd p = { ConnectionNumber(d), POLLIN, 0 };
         if (!XPending(d))
-            poll(&p, 1, deadline - NowMs());
+            poll(&p, 1, left);
         while (XPending(d) && !taken)
         {
             XEvent ev;
