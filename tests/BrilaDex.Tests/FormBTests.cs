@@ -90,18 +90,26 @@ namespace BrilaDex.Tests
             Assert.Contains("rejected", WaitForLines(3)[2]);
 
             byte[] payload = Encoding.UTF8.GetBytes("text:tampered");
-            var header = new PacketHeader { Hash = Fnv1a32.Compute(payload) + 1, Magic = 0x4142, Length = payload.Length };
             int headerSize = Marshal.SizeOf(typeof(PacketHeader));
-            var cds = new COPYDATASTRUCT { dwData = new IntPtr(7), cbData = headerSize + payload.Length };
-            cds.lpData = Marshal.AllocHGlobal(cds.cbData);
-            Marshal.StructureToPtr(header, cds.lpData, false);
-            Marshal.Copy(payload, 0, IntPtr.Add(cds.lpData, headerSize), payload.Length);
-            Assert.NotEqual(IntPtr.Zero, SendMessageTimeout(window.Target, 0x004A, IntPtr.Zero, ref cds, 2, 3000, out IntPtr result));
-            Marshal.FreeHGlobal(cds.lpData);
-            Assert.Contains("rejected", WaitForLines(4)[3]);
+            var badHeaders = new[]
+            {
+                new PacketHeader { Hash = Fnv1a32.Compute(payload) + 1, Magic = 0x4142, Length = payload.Length },
+                new PacketHeader { Hash = Fnv1a32.Compute(payload), Magic = 0x4142, Length = payload.Length + 1 },
+            };
+            string[] reasons = { "rejected: Hash mismatch", "rejected: Invalid packet length" };
+            for (int i = 0; i < badHeaders.Length; i++)
+            {
+                var cds = new COPYDATASTRUCT { dwData = new IntPtr(7), cbData = headerSize + payload.Length };
+                cds.lpData = Marshal.AllocHGlobal(cds.cbData);
+                Marshal.StructureToPtr(badHeaders[i], cds.lpData, false);
+                Marshal.Copy(payload, 0, IntPtr.Add(cds.lpData, headerSize), payload.Length);
+                Assert.NotEqual(IntPtr.Zero, SendMessageTimeout(window.Target, 0x004A, IntPtr.Zero, ref cds, 2, 3000, out IntPtr result));
+                Marshal.FreeHGlobal(cds.lpData);
+                Assert.Contains(reasons[i], WaitForLines(4 + i)[3 + i]);
+            }
 
             MessageSender.SendMessageText(window.Target, "text:still here", 7, 0x4142);
-            Assert.Contains("still here", WaitForLines(5)[4]);
+            Assert.Contains("still here", WaitForLines(6)[5]);
         }
 
         [Fact]
