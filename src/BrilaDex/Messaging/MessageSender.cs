@@ -14,8 +14,7 @@ namespace BrilaDex.Messaging
     /// </summary>
     public static class MessageSender
     {
-        private static byte[] buf = new byte[1024*1024] ;
-        private static byte[] bufQet = new byte[1024 * 1024];
+        private static byte[] buf = new byte[1024 * 1024];
 
         const int WM_COPYDATA = 0x004A;
         const uint SMTO_ABORTIFHUNG = 0x0002;
@@ -67,7 +66,6 @@ namespace BrilaDex.Messaging
             };
 
             int headerSize = Marshal.SizeOf(typeof(PacketHeader));
-            byte[] buf = bufQet;
 
             IntPtr ptr = Marshal.AllocHGlobal(headerSize);
             Marshal.StructureToPtr(header, ptr, false);
