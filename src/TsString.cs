@@ -37,11 +37,11 @@ public static class TsString
 
         foreach (var pair in pairs)
         {
-            var parts = pair.IndexOf('=');
-            if (parts > 0 && parts < pair.Length - 1)
+            var index = pair.IndexOf('=');
+            if (index > 0 && index < pair.Length - 1)
             {
-                var key = pair.Substring(0, parts).Trim();
-                var value = pair.Substring(parts + 1).Trim();
+                var key = pair.Substring(0, index).Trim();
+                var value = pair.Substring(index + 1).Trim();
                 dict[key] = value;
             }
         }
